@@ -1,0 +1,9 @@
+namespace cmtest {
+
+    public enum MergeConflictOperation {
+        Added,
+        Modified,
+        Deleted,
+        Moved,
+    }
+}
