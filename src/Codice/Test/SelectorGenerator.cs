@@ -9,7 +9,7 @@ namespace Codice.Test
         public string SelectorBranch;
         public string SelectorLabel;
 
-        public SelectorGenerator(SelectorTypes selector, string[] args)
+        public SelectorGenerator(SelectorTypes selector, params string[] args)
         {
             ExtractSelectorInfo(selector, args);
         }
@@ -21,6 +21,7 @@ namespace Codice.Test
             switch (type)
             {
                 case SelectorTypes.SELECTOR:
+                case SelectorTypes.SelectorLoadTest:
                     selectorFormat = "repository \"{0}\"" +
                         "   path \"/\"" +
                         "     branch \"/main\"" +

@@ -27,5 +27,6 @@ namespace Codice.Test
         SELECTOR_SMARTBRANCH = 23,
         SELECTOR_TWO_MOUNT = 24,
         SELECTOR_TWO_MOUNT_SUBDIRECTORY = 25,
+        SelectorLoadTest = 26,
     }
 }

@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 
-using BasicCommandRunner;
+using static Codice.Test.CommandRunner.BasicCommandRunner;
 
 namespace Codice.Test.CommandRunner
 {
@@ -53,7 +53,7 @@ namespace Codice.Test.CommandRunner
             if (cmd.StartsWith(CM))
                 cmd = CmExe.ReplaceWithPathBasedCmExe(cmd, mConsoleWriter);
 
-            return BasicCommandRunner.BasicCommandRunner.Run(
+            return BasicCommandRunner.Run(
                 cmd,
                 workingdir,
                 bRedirectStreams,
@@ -66,7 +66,7 @@ namespace Codice.Test.CommandRunner
             if (command.StartsWith(CM))
                 command = CmExe.ReplaceWithPathBasedCmExe(command, mConsoleWriter);
 
-            return BasicCommandRunner.BasicCommandRunner.RunAndWait(
+            return BasicCommandRunner.RunAndWait(
                 command, path,
                 mConsoleWriter, mCommandPrinter,
                 mEnvironmentVariables);
@@ -90,7 +90,7 @@ namespace Codice.Test.CommandRunner
                 if (command.StartsWith(CM))
                     command = CmExe.ReplaceWithPathBasedCmExe(command, mConsoleWriter);
 
-                int iCommandResult = BasicCommandRunner.BasicCommandRunner.RunAndWaitWithInput(
+                int iCommandResult = BasicCommandRunner.RunAndWaitWithInput(
                     command, path, input, mConsoleWriter, mEnvironmentVariables, out output, out error);
 
                 PrintCommandResult(
@@ -102,7 +102,7 @@ namespace Codice.Test.CommandRunner
                     mConsoleWriter,
                     mCommandPrinter);
 
-                BasicCommandRunner.BasicCommandRunner.AfterRunCommand(
+                BasicCommandRunner.AfterRunCommand(
                     command, iCommandResult,
                     mConsoleWriter, mCommandPrinter);
 
@@ -137,7 +137,7 @@ namespace Codice.Test.CommandRunner
                     command, iCommandResult, bSilent, output, error,
                     mConsoleWriter, mCommandPrinter);
 
-                BasicCommandRunner.BasicCommandRunner.AfterRunCommand(
+                BasicCommandRunner.AfterRunCommand(
                     command, iCommandResult,
                     mConsoleWriter, mCommandPrinter);
 
@@ -181,7 +181,7 @@ namespace Codice.Test.CommandRunner
                 PrintCommandResult(cmd, iCommandResult, true, output, error,
                     mConsoleWriter, mCommandPrinter);
 
-                BasicCommandRunner.BasicCommandRunner.AfterRunCommand(
+                BasicCommandRunner.AfterRunCommand(
                     cmd, iCommandResult,
                     mConsoleWriter, mCommandPrinter);
 
@@ -203,7 +203,7 @@ namespace Codice.Test.CommandRunner
                 cmd = CmExe.ReplaceWithPathBasedCmExe(cmd, mConsoleWriter);
 
             if (!bIsCmRun || !bUseShell)
-                return BasicCommandRunner.BasicCommandRunner.RunAndWaitWithInput(
+                return BasicCommandRunner.RunAndWaitWithInput(
                     cmd, workingdir, inputFile, mConsoleWriter,
                     mEnvironmentVariables, out output, out error);
 
@@ -478,7 +478,7 @@ namespace Codice.Test.CommandRunner
                 IConsoleWriter consoleWriter,
                 Hashtable envVars)
             {
-                Process cmdProc = BasicCommandRunner.BasicCommandRunner.Run(
+                Process cmdProc = BasicCommandRunner.Run(
                     shellCmd,
                     workingdir,
                     true, consoleWriter, envVars);

@@ -1,4 +1,4 @@
-using BasicCommandRunner;
+using static Codice.Test.CommandRunner.BasicCommandRunner;
 
 namespace Codice.Test.CommandRunner
 {
