@@ -90,7 +90,8 @@ namespace CmStandIn
             WriteLine(question);
             for (int i = 0; i < options.Length; i++)
                 WriteLine("{0}. {1}", i + 1, options[i]);
-            Out.Append("Choose an option: ");
+            if (options.Length > 0)
+                Out.Append("Choose an option: ");
 
             string answer = mAnswers == null ? null : mAnswers.Next();
             if (answer == null)
