@@ -78,6 +78,30 @@ namespace Codice.Test.Tests
             return NewWorkspace(out repName);
         }
 
+        // Another workspace on a repository's /main branch, loaded with its head.
+        protected string SecondWorkspace(string repName)
+        {
+            return Workspace.CreateWorkspaceWithSelector(NewName("wk"), SERVER, mWkBasePath,
+                new SelectorGenerator(SelectorTypes.SELECTOR, repName));
+        }
+
+        // Runs an action with the console captured, and returns what it printed.
+        protected static string CaptureConsole(Action action)
+        {
+            TextWriter console = Console.Out;
+            StringWriter captured = new StringWriter();
+            Console.SetOut(captured);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return captured.ToString();
+        }
+
         protected static void AddAndCheckin(string wkPath, string file, string content)
         {
             FSHelper.WriteFile(Path.Combine(wkPath, file), content);
