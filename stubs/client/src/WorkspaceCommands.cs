@@ -52,7 +52,10 @@ namespace CmStandIn
 
             Directory.CreateDirectory(path);
             Store.SaveWorkspace(path, state);
-            File.AppendAllText(RegistryPath, string.Format("{0} {1}\n", name, path));
+            string registry = File.Exists(RegistryPath) ? File.ReadAllText(RegistryPath) : string.Empty;
+            if (registry.Length > 0 && !registry.EndsWith("\n"))
+                registry += "\n";
+            File.WriteAllText(RegistryPath, registry + string.Format("{0} {1}\n", name, path));
 
             c.WriteLine("Workspace {0} has been correctly created", name);
             return 0;
