@@ -87,34 +87,33 @@ namespace CmStandIn
             return rep.GetBranch(spec).Head;
         }
 
-        // The nearest changeset that both reach through their parents and merge sources.
+        // The nearest changeset that both reach through their parents and merge sources: a common
+        // ancestor that is no ancestor of another common one.
         static long FindAncestor(Repository rep, long source, long destination)
         {
-            HashSet<long> sourceAncestors = new HashSet<long>();
+            HashSet<long> common = Ancestors(rep, source);
+            common.IntersectWith(Ancestors(rep, destination));
+
+            List<long> nearest = common.Where(cs => !common.Any(other =>
+                other != cs && Ancestors(rep, other).Contains(cs))).ToList();
+
+            return nearest.Count == 0 ? -1 : nearest.Max();
+        }
+
+        static HashSet<long> Ancestors(Repository rep, long changeset)
+        {
+            HashSet<long> result = new HashSet<long>();
             Queue<long> pending = new Queue<long>();
-            pending.Enqueue(source);
+            pending.Enqueue(changeset);
             while (pending.Count > 0)
             {
                 long cs = pending.Dequeue();
-                if (sourceAncestors.Add(cs))
+                if (cs >= 0 && result.Add(cs))
                     foreach (long parent in rep.GetParents(cs))
                         pending.Enqueue(parent);
             }
 
-            HashSet<long> visited = new HashSet<long>();
-            pending.Enqueue(destination);
-            while (pending.Count > 0)
-            {
-                long cs = pending.Dequeue();
-                if (cs < 0 || !visited.Add(cs))
-                    continue;
-                if (sourceAncestors.Contains(cs))
-                    return cs;
-                foreach (long parent in rep.GetParents(cs))
-                    pending.Enqueue(parent);
-            }
-
-            return -1;
+            return result;
         }
 
         static List<Op> Compute(Dictionary<int, Revision> baseTree, Dictionary<int, Revision> src,
