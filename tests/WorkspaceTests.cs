@@ -151,10 +151,37 @@ namespace Codice.Test.Tests
             Assert.IsFalse(File.Exists(Path.Combine(wkPath, "b.txt")));
             Assert.AreEqual(1, Changeset.GetWorkingChangeset(wkPath));
 
+            Selector.SetSelectorOnWkSpec(child, "wk:" + Path.GetFileName(wkPath), mWkBasePath, SERVER);
+            Assert.IsTrue(File.Exists(Path.Combine(wkPath, "b.txt")));
+            Selector.SetSelectorWithSilentUpdateResult(new SelectorGenerator(SelectorTypes.SELECTOR, repName), wkPath, SERVER);
+            Assert.IsFalse(File.Exists(Path.Combine(wkPath, "b.txt")));
+
             FSHelper.WriteFile(Path.Combine(wkPath, "a.txt"), "pending");
             ResultParser.CheckSetSelectorCannotBePerformedWithChanges(
                 Selector.SetSelectorWithStringResult(child, wkPath, SERVER));
             Assert.AreEqual(1, Selector.SetSelectorWithResult(child.SelectorString, wkPath, SERVER));
+        }
+
+        [Test]
+        public void EverySelectorTypeButTheTripleMountIsGenerated()
+        {
+            string[] args = { "rep0", "arg1", "arg2", "arg3", "arg4", "arg5", "arg6" };
+
+            foreach (SelectorTypes type in Enum.GetValues(typeof(SelectorTypes)))
+            {
+                if (type == SelectorTypes.SELECTOR_TRIPLE_MOUNT)
+                {
+                    Assert.Throws<NotImplementedException>(() => new SelectorGenerator(type, args));
+                    continue;
+                }
+
+                StringAssert.Contains("\"rep0\"", new SelectorGenerator(type, args).SelectorString, type.ToString());
+            }
+
+            SelectorGenerator child = new SelectorGenerator(SelectorTypes.SELECTOR_CHILD, "rep", "task");
+            Assert.AreEqual("br:/main/task", child.SelectorBranch);
+            Assert.AreEqual("rep", child.SelectorRepository);
+            Assert.AreEqual("lb", new SelectorGenerator(SelectorTypes.SELECTOR_ON_LABEL, "rep", "lb").SelectorLabel);
         }
 
         [Test]
