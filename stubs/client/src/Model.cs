@@ -141,8 +141,8 @@ namespace CmStandIn
         internal string Repository;
         internal string Branch;
         internal long Changeset = -1;
-        // A selector that names a changeset keeps the workspace on it.
-        internal bool FixedChangeset;
+        // The changeset a selector names, which keeps the workspace on it; -1 follows the branch.
+        internal long PinnedChangeset = -1;
         internal Dictionary<int, Revision> Items = new Dictionary<int, Revision>();
         internal List<int> CheckedOut = new List<int>();
         internal List<long> PendingMerges = new List<long>();

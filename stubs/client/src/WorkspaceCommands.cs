@@ -45,9 +45,7 @@ namespace CmStandIn
                 Selector selector = Selector.Read(c.FullPath(selectorFile));
                 state.Repository = server.GetRepository(selector.Repository).Name;
                 state.Branch = selector.Branch;
-                state.FixedChangeset = selector.Changeset >= 0;
-                if (state.FixedChangeset)
-                    state.Changeset = -1;
+                state.PinnedChangeset = selector.Changeset;
             }
 
             Directory.CreateDirectory(path);
@@ -165,7 +163,7 @@ namespace CmStandIn
             }
 
             wk.State.Branch = newBranch.Name;
-            wk.State.FixedChangeset = changeset >= 0;
+            wk.State.PinnedChangeset = changeset;
 
             return Updater.UpdateTo(c, wk, changeset >= 0 ? newRep.GetChangeset(changeset).Id : newBranch.Head);
         }
@@ -173,8 +171,8 @@ namespace CmStandIn
         internal static int Update(Context c)
         {
             Wk wk = Wk.Open(c.Positionals.Count > 0 ? c.FullPath(c.Positionals[0]) : c.Dir);
-            long target = wk.State.FixedChangeset && wk.State.Changeset >= 0 ?
-                wk.State.Changeset : wk.Rep.GetBranch(wk.State.Branch).Head;
+            long target = wk.State.PinnedChangeset >= 0 ?
+                wk.State.PinnedChangeset : wk.Rep.GetBranch(wk.State.Branch).Head;
 
             return Updater.UpdateTo(c, wk, target);
         }
