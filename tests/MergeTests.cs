@@ -89,8 +89,8 @@ namespace Codice.Test.Tests
             MergeTestHelper.PointToMainBranch("fromcset", SERVER, mWkPath);
             MergeTestHelper.Rm("a.txt", SERVER, mWkPath);
 
-            string output = MergeTestHelper.InteractiveMergeFromCset(source, "recursive", string.Empty,
-                SERVER, mWkPath, MergeTestHelper.GetSourceResolution());
+            string output = MergeTestHelper.MergeFromCsetWithResolution(source, "recursive",
+                SERVER, mWkPath, MergeTestHelper.GetSourceResolution(), false);
 
             MergeTestHelper.CheckChangeDeleteConflict(output, "Modified /a.txt", "Deleted /a.txt");
             Assert.AreEqual("changed on task", Read("a.txt"));

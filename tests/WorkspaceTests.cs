@@ -29,6 +29,10 @@ namespace Codice.Test.Tests
             string cmLocation = Config.InitWksInfo(mWkBasePath);
             Assert.AreEqual(ClientPath, cmLocation);
             Assert.AreEqual("// wks", File.ReadAllText(Path.Combine(cmLocation, Config.WORKSPACES_FILE)));
+            Config.AddServer(mWkBasePath, "srvA:8084");
+            Config.AddServer(mWkBasePath, "srvB:9095");
+            Assert.AreEqual(new[] { "// servers", "srvA:8084", "srvB:9095" },
+                File.ReadAllLines(Path.Combine(cmLocation, Config.SERVERS_FILE)));
 
             Workspace.CreateWorkspace("again", SERVER, mWkBasePath);
             Assert.Throws<AssertionException>(() => Workspace.CreateWorkspace("again", SERVER, mWkBasePath));
@@ -177,6 +181,9 @@ namespace Codice.Test.Tests
 
                 StringAssert.Contains("\"rep0\"", new SelectorGenerator(type, args).SelectorString, type.ToString());
             }
+
+            StringAssert.Contains("branch \"arg1\" label \"arg2\"",
+                new SelectorGenerator(SelectorTypes.SELECTOR_BRANCH_LABEL, args).SelectorString);
 
             SelectorGenerator child = new SelectorGenerator(SelectorTypes.SELECTOR_CHILD, "rep", "task");
             Assert.AreEqual("br:/main/task", child.SelectorBranch);

@@ -253,7 +253,7 @@ namespace cmtest {
 				string strategy, string servername, string wkpath, string[] resolution,
 				bool bAllSameResolution) {
 			string cmdres = InteractiveMergeTaskBranch(branchName, strategy,
-					servername, wkpath, resolution, bAllSameResolution);
+					string.Empty, servername, wkpath, resolution, bAllSameResolution);
 
 			ExecutePostMergeActions(servername, wkpath, false);
 
@@ -264,7 +264,7 @@ namespace cmtest {
 				string servername, string wkpath, string[] resolution,
 				bool bAllSameResolution) {
 			string cmdres = InteractiveMergeFromCset(csetFrom, strategy,
-					servername, wkpath, resolution, bAllSameResolution);
+					string.Empty, servername, wkpath, resolution, bAllSameResolution);
 
 			return cmdres;
 		}

@@ -419,7 +419,7 @@ namespace Codice.Test
 
             FSHelper.WriteFile(wkFile, "// wks");
             FSHelper.WriteFile(repFile, "// reps");
-            FSHelper.WriteFile(srvFile, "// servers");
+            FSHelper.WriteFile(srvFile, "// servers" + Environment.NewLine);
         }
 
         public static void CopyClientConfFile(string ext)

@@ -47,8 +47,8 @@ namespace Codice.Test
                 case SelectorTypes.SELECTOR_BRANCH_LABEL:
                     selectorFormat = "repository \"{0}\"" +
                         "   path \"/\"" +
-                        "     branch \"{1}" +
-                        " \"label \"{2}\"" +
+                        "     branch \"{1}\"" +
+                        " label \"{2}\"" +
                         "      checkout \"{1}\"  ";
                     SelectorRepository = args[0];
                     SelectorLabel = args[2];
