@@ -200,14 +200,21 @@ namespace CmStandIn
             Directory.CreateDirectory(ServerDataDir);
             string lockPath = System.IO.Path.Combine(ServerDataDir, "server.lock");
 
+            // The share mode only keeps threads of one process apart; the record lock taken by
+            // FileStream.Lock holds between cm processes and goes when the process ends.
             for (int i = 0; mLock == null; i++)
             {
+                FileStream stream = null;
                 try
                 {
-                    mLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    stream = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    stream.Lock(0, 1);
+                    mLock = stream;
                 }
                 catch (IOException)
                 {
+                    if (stream != null)
+                        stream.Close();
                     if (i > 600)
                         throw;
                     Thread.Sleep(50);
