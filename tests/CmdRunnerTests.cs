@@ -110,21 +110,26 @@ namespace Codice.Test.Tests
         [Test]
         public void ShellCmFalseRunsCmOutsideTheShell()
         {
-            // Out of the shell, cm is the one on the PATH.
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", ClientPath + Path.PathSeparator + path);
-            string output;
-            try
-            {
-                output = CmdRunner.ExecuteCommandWithStringResult("cm location", mWkBasePath);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
-            }
+            // Out of the shell, cm is the one in client_path; it is not on the PATH.
+            string output = CmdRunner.ExecuteCommandWithStringResult("cm location", mWkBasePath);
 
             Assert.AreEqual(Path.Combine(ClientPath, "cm"), output.Trim());
             Assert.IsNull(CmdRunner.GetCmProcess());
+        }
+
+        [Test, Timeout(30000)]
+        public void OneProcessCommandsEndWhateverTheyWriteOrAreGiven()
+        {
+            // More on standard error than its pipe holds, while standard output stays open.
+            string output, error;
+            Assert.AreEqual(0, CmdRunner.NoShell.ExecuteCommandGetResultOutputAndErrorSilent(
+                "sh -c \"dd if=/dev/zero of=/dev/stderr bs=1024 count=200; echo done\"", mWkBasePath, out output, out error));
+            Assert.AreEqual("done\n", output);
+            Assert.Greater(error.Length, 200 * 1024);
+
+            // An input with a quoted path left open.
+            Assert.AreEqual(0, CmdRunner.ExecuteCommandWithInput(
+                "cm location", mWkBasePath, "\"c:\\documents and settings\\tester"));
         }
 
         // Two workspaces change the same file; the second one's update asks which contents to keep.

@@ -58,6 +58,23 @@ namespace Codice.Test.Tests
         }
 
         [Test]
+        public void FolderComparatorReportsTheFilteredPathsOnlyOnTheDestination()
+        {
+            Write("src/same.txt", "same");
+            Write("dst/same.txt", "same");
+            Write("dst/filtered.txt", "x");
+            Write("dst/other.txt", "x");
+
+            FolderComparator comparator = new FolderComparator(Path.Combine(mDir, "src"),
+                Path.Combine(mDir, "dst"), new string[0], new string[0]);
+            comparator.FilteredPaths = new ArrayList { Path.Combine(mDir, "src", "filtered.txt") };
+            IList diffs = comparator.Compare();
+
+            Assert.AreEqual(1, diffs.Count);
+            AssertDiff(diffs, "filtered.txt", EnumComparationDifferenceType.OnlyOnDestination);
+        }
+
+        [Test]
         public void FolderComparatorComparesSymlinkTargets()
         {
             Write("src/target.txt", "t");

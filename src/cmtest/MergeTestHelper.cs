@@ -831,17 +831,17 @@ namespace cmtest {
 			Assert.True(lines.Length == 5, "The output lines is not the expected" +
 				"one, only header and one conflict is expected");
 
-			bool conflicts = lines[4].IndexOf(conflictType) > 0;
+			bool conflicts = lines[4].IndexOf(conflictType) >= 0;
 
 			Assert.True(conflicts,
 				"The conflict '{0}' was not found.", conflictType);
 
-			bool sourcesrc = lines[4].IndexOf(src) > 0;
+			bool sourcesrc = lines[4].IndexOf(src) >= 0;
 
 			Assert.True(sourcesrc,
 				"The source src field '{0}' was not found.", src);
 
-			bool sourcedst = lines[4].IndexOf(dst) > 0;
+			bool sourcedst = lines[4].IndexOf(dst) >= 0;
 
 			Assert.True(sourcedst,
 				"The source dst field '{0}' was not found.", dst);

@@ -11,7 +11,7 @@ namespace Codice.Test
         public static void CheckWorkingChangeset(long cset, string wkpath)
         {
             string cmdres = CmdRunner.ExecuteCommandWithStringResult("cm status --nochanges", wkpath);
-            cmdres.Trim();
+            cmdres = cmdres.Trim();
             Assert.IsTrue(cmdres.StartsWith("cs:" + cset + "@"),"The working cset was not the expected");
         }
 

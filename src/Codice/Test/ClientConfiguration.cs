@@ -128,8 +128,10 @@ namespace Codice.Test
             WorkingModes workingMode,
             string userInfo)
         {
-            SaveClientConf(clientConfPath,
-                workingMode, userInfo, "no", "yes", string.Empty, Action.None, AutoEolConversion.None, "no", "no");
+            string content = GetClientConfContent(
+                workingMode, userInfo, "no", "yes", string.Empty, Action.None, AutoEolConversion.None, "no", "no", null);
+
+            ReplaceClientConfiguration(clientConfPath, content.Replace("localhost:8084", server));
         }
 
         public static void ChangeAuthenticationMode(string clientConfPath, WorkingModes workingMode, string userInfo)
@@ -166,10 +168,13 @@ namespace Codice.Test
 
             string currentConfig = GetCurrentDiffToolConf(clientConfPath);
 
-            SaveClientConf(clientConfPath,
+            string content = GetClientConfContent(
                 GetWorkingMode(clientConfPath),
                 GetParamFromClientConf(clientConfPath, "SecurityConfig"),
-                enable.ToString(), "yes", string.Empty, Action.None, AutoEolConversion.None, "no", "no");
+                enable.ToString(), "yes", string.Empty, Action.None, AutoEolConversion.None, "no", "no",
+                currentConfig);
+
+            ReplaceClientConfiguration(clientConfPath, content);
         }
 
         public static void SetCacheServer(string clientConfPath, string proxyLocation)

@@ -81,7 +81,7 @@ namespace Codice.Test
         {
             string cmExecutableName = Cm.GetCmExecutable();
 
-            return cmExecutableName.ToLower().EndsWith("cm.jar");
+            return cmExecutableName != null && cmExecutableName.ToLower().EndsWith("cm.jar");
         }
 
         const int MAX_RETRIES = 10;

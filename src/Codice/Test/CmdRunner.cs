@@ -53,7 +53,8 @@ namespace Codice.Test
                 return;
             try
             {
-                mRunner.GetCmProcess().WaitForExit(2000);
+                if (!mRunner.GetCmProcess().WaitForExit(2000))
+                    mRunner.GetCmProcess().Kill();
                 mRunner.GetCmProcess().Close();
                 mRunner.FreeCmProcess();
             }

@@ -124,6 +124,8 @@ namespace Codice.Test
 
         public static string GetServerPath(string wkBasePath)
         {
+            string searchedPath = wkBasePath;
+
             do
             {
                 string serverPath = GetServerPathOSDependant(wkBasePath);
@@ -134,7 +136,7 @@ namespace Codice.Test
                 wkBasePath = Path.GetDirectoryName(wkBasePath);
             } while (!string.IsNullOrEmpty(wkBasePath));
 
-            throw new DirectoryNotFoundException("Server folder not found for wkBasePath: " + wkBasePath);
+            throw new DirectoryNotFoundException("Server folder not found for wkBasePath: " + searchedPath);
         }
 
         public static string GetConfigurationDirectory()

@@ -9,7 +9,7 @@ namespace Codice.Test
         {
             string result = CmdRunner.ExecuteCommandWithStringResult(
                 string.Format("cm fileinfo --fields=RevisionHeadChangeset " +
-                    "--format=\"{{RevisionHeadChangeset}}\" {0} -wks={1}", path, wkserver),
+                    "--format=\"{{RevisionHeadChangeset}}\" \"{0}\" -wks={1}", path, wkserver),
                 wkpath);
 
             return long.Parse(result);
@@ -20,7 +20,7 @@ namespace Codice.Test
         {
             string result = CmdRunner.ExecuteCommandWithStringResult(
                 string.Format("cm fileinfo --fields=RevisionChangeset " +
-                    "--format=\"{{RevisionChangeset}}\" {0} -wks={1}", path, wkserver),
+                    "--format=\"{{RevisionChangeset}}\" \"{0}\" -wks={1}", path, wkserver),
                 wkpath);
 
             return long.Parse(result);

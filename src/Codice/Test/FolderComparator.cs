@@ -81,10 +81,6 @@ namespace Codice.Test
                     {
                         continue;
                     }
-                    else if (FilterContainsEntry(mSrcPath, entry))
-                    {
-                        continue;
-                    }
                     CreateDifferencesForFile(
                         entry, string.Empty, EnumComparationDifferenceType.OnlyOnDestination, diffs);
                 }

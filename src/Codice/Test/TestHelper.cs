@@ -838,16 +838,20 @@ namespace Codice.Test
                         exeprocess.StandardInput.Close();
                     }
 
+                    StreamReader errStream =
+                        new StreamReader(exeprocess.StandardError.BaseStream, Encoding.UTF8);
+                    // read while standard output is read, so that neither pipe fills up
+                    System.Threading.Tasks.Task<string> errRead = errStream.ReadToEndAsync();
+
                     using (StreamReader outStream =
                         new StreamReader(exeprocess.StandardOutput.BaseStream, Encoding.UTF8))
                     {
                         output = outStream.ReadToEnd();
                     }
 
-                    using (StreamReader errStream =
-                        new StreamReader(exeprocess.StandardError.BaseStream, Encoding.UTF8))
+                    using (errStream)
                     {
-                        error = errStream.ReadToEnd();
+                        error = errRead.Result;
                     }
 
                     exeprocess.WaitForExit();

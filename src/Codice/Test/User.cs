@@ -233,7 +233,7 @@ namespace Codice.Test
             string [] tokens = s.Split (' ');
 
             string owner = string.Empty;
-            for (int i=1; i < (tokens.Length - 1); i++)
+            for (int i=1; i < tokens.Length; i++)
             {
                 if (tokens[i] == null || tokens [i] == string.Empty)
                     continue;

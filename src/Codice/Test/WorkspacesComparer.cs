@@ -60,12 +60,12 @@ namespace Codice.Test
 
                 foreach ( string item in resultsList )
                 {
-                    string[] tokens = item.Split('#');
+                    int iSeparator = item.LastIndexOf('#');
                     Item newItem = new Item();
-                    newItem.Name = tokens[0];
-                    // `long.Parse` throws a `FormatException` if the part after `#` is not a whole
-                    // number.
-                    newItem.RevId = long.Parse ( tokens[1] );
+                    newItem.Name = item.Substring(0, iSeparator);
+                    // `long.Parse` throws a `FormatException` if the part after the last `#` is not
+                    // a whole number.
+                    newItem.RevId = long.Parse ( item.Substring(iSeparator + 1) );
                     items.Add(newItem);
                 }
 

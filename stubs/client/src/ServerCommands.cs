@@ -151,10 +151,8 @@ namespace CmStandIn
                 throw new CmException("Usage: cm so <spec>");
 
             string spec = positionals[0];
-            int colon = spec.IndexOf(':');
-            string kind = colon < 0 ? "object" : spec.Substring(0, colon);
 
-            c.WriteLine("{0} {1} {2}", spec, GetOwner(server, spec), kind);
+            c.WriteLine("{0} {1}", spec, GetOwner(server, spec));
             Store.SaveServer(server);
             return 0;
         }

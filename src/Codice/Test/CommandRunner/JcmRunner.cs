@@ -170,6 +170,8 @@ namespace Codice.Test.CommandRunner
                 do
                 {
                     line = conn.StandardOutput.ReadLine();
+                    if (line == null)
+                        throw new Exception("The java shell ended before it started");
                     mConsoleWriter.WriteLine(line);
                 }
                 while (line.IndexOf(JCM_SHELL_STARTED) < 0);

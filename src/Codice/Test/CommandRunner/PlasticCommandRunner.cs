@@ -199,7 +199,7 @@ namespace Codice.Test.CommandRunner
             bool bIsCmRun = cmd.StartsWith(CM);
             bool bUseShell = CmExe.UseShell(mConsoleWriter);
 
-            if (bIsCmRun && bUseShell)
+            if (bIsCmRun && !bUseShell)
                 cmd = CmExe.ReplaceWithPathBasedCmExe(cmd, mConsoleWriter);
 
             if (!bIsCmRun || !bUseShell)
@@ -492,6 +492,9 @@ namespace Codice.Test.CommandRunner
                 do
                 {
                     strLine = cmdProc.StandardOutput.ReadLine();
+
+                    if (strLine == null)
+                        throw new Exception("The cm shell ended before it started");
 
                     consoleWriter.WriteLine(strLine);
                 }
@@ -795,8 +798,8 @@ namespace Codice.Test.CommandRunner
             static class UserValue
             {
                 const int SPIN_TIME = 10000;
-                const int MAX_WAIT_TIME = 3600000;
-                const int MAX_WAIT_TIME_ALL = 1800000;
+                const int MAX_WAIT_TIME = 1800000;
+                const int MAX_WAIT_TIME_ALL = 3600000;
 
                 internal static int GetSpinTime()
                 {

@@ -33,7 +33,7 @@ namespace Codice.Test.CommandRunner
                 {
                     int iNext = result.IndexOf('"', iPos) + 1;
 
-                    if (iNext == -1 || iNext == result.Length)
+                    if (iNext == 0 || iNext == result.Length)
                         return result;
 
                     iStart = iNext;
@@ -47,7 +47,7 @@ namespace Codice.Test.CommandRunner
 
                 string toReplace = result.Substring(0, iPos);
                 string end = string.Empty;
-                if (iEnd < result.Length - 1)
+                if (iEnd < result.Length)
                     end = result.Substring(iEnd, result.Length - iEnd);
 
                 string quoted = result.Substring(iPos, iEnd - iPos);
