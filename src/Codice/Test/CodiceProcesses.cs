@@ -22,8 +22,7 @@ namespace Codice.Test
         {
             try
             {
-                var output = new List<string>();
-                output = ProcessInfo.UnixGetChildrenPids(cmShell.Id.ToString());
+                List<string> output = ProcessInfo.UnixGetChildrenPids(cmShell.Id.ToString());
 
                 if (output == null || output.Count < 1)
                 {

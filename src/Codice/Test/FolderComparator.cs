@@ -63,17 +63,14 @@ namespace Codice.Test
             mItemsSize = 0;
             mItemsNumber = srcEntries.Count;
 
-            foreach (object entryObject in srcEntries)
+            foreach (string entry in srcEntries)
             {
-                string entry = (string)entryObject;
-
                 CheckDifferences(entry, dstEntries, diffs,
                     EnumComparationDifferenceType.OnlyOnSource);
             }
 
-            foreach (object entryObject in dstEntries)
+            foreach (string entry in dstEntries)
             {
-                string entry = (string)entryObject;
                 if (mFilterPathsToCompare != null)
                 {
                     if (mFilterPathsToCompare.Count > 0 &&
@@ -115,8 +112,7 @@ namespace Codice.Test
         {
             if (entry == null)
                 return null;
-            string escaped = entry;
-            return escaped;
+            return entry;
         }
 
         bool FilterContainsEntry(string wkPath, string entry)

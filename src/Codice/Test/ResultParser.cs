@@ -73,7 +73,7 @@ namespace Codice.Test
             string wkservername, string wkpath)
 		{
 			CheckDirContent(
-                dir, privs, controlled, (string[])null, wkservername, wkpath);
+                dir, privs, controlled, null, wkservername, wkpath);
 		}
 
 		public static void CheckDirContent(
@@ -102,7 +102,7 @@ namespace Codice.Test
 			string[] types, ArrayList names, string[] privs, string[] controlled)
 		{
 			CheckCommandLs(
-				types, names, privs, controlled, (string[])null);
+				types, names, privs, controlled, null);
 		}
 
 		public static void CheckCommandLs(

@@ -8,7 +8,7 @@ namespace Codice.Test
     {
         public static bool IsSubmoduleSuite()
         {
-            string submodulesType = (string) PNUnitServices.Get().GetUserValue(SUBMODULES_KEY);
+            string submodulesType = PNUnitServices.Get().GetUserValue(SUBMODULES_KEY);
 
             return submodulesType != null;
         }

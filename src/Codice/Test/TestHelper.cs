@@ -491,7 +491,7 @@ namespace Codice.Test
         public static bool GetSetFilesAsReadonly(string wkpath)
         {
             string result = CmdRunner.ExecuteCommandWithStringResult(
-                string.Format(@"cm getconfig setfileasreadonly"),
+                "cm getconfig setfileasreadonly",
                 wkpath);
 
             string setFilesAsReadonly = ResultParser.GetListResults(result)[0] as string;
