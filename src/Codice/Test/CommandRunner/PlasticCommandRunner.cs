@@ -821,18 +821,18 @@ namespace Codice.Test.CommandRunner
                     if (!PNUnit.Framework.PNUnitServices.Ready())
                         return defaultValue;
 
-                    string iSpinTime =
+                    string strUserValue =
                         PNUnit.Framework.PNUnitServices.Get().GetUserValue(key);
 
-                    if (iSpinTime == null)
+                    if (strUserValue == null)
                         return defaultValue;
 
-                    if (iSpinTime == string.Empty)
+                    if (strUserValue == string.Empty)
                         return defaultValue;
 
                     try
                     {
-                        int value = int.Parse(iSpinTime);
+                        int value = int.Parse(strUserValue);
 
                         if (value < 0)
                             return defaultValue;

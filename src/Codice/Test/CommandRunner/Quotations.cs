@@ -45,14 +45,14 @@ namespace Codice.Test.CommandRunner
                 if (iEnd < 0)
                     iEnd = result.Length;
 
-                string toReplace = result.Substring(0, iPos);
+                string begin = result.Substring(0, iPos);
                 string end = string.Empty;
                 if (iEnd < result.Length)
                     end = result.Substring(iEnd, result.Length - iEnd);
 
                 string quoted = result.Substring(iPos, iEnd - iPos);
 
-                result = toReplace + "\"" + quoted + "\"" + end;
+                result = begin + "\"" + quoted + "\"" + end;
 
                 iStart = iEnd;
             }
