@@ -724,10 +724,10 @@ namespace cmtest {
 			executedTests.Add(casename);
 			
 			CmdRunner.ExecuteCommand(String.Format(
-				"cm mkbr {0} --changeset={1} -wks={2}", GetMainBranchName(casename), 1, servername), wkpath);
+				"cm mkbr {0} --changeset={1} -wks={2}", GetMainBranchName(casename), CSET_BASE, servername), wkpath);
 		
 			CmdRunner.ExecuteCommand(String.Format(
-				"cm mkbr {0} --changeset={1} -wks={2}", GetTaskBranchName(casename), 1, servername), wkpath);
+				"cm mkbr {0} --changeset={1} -wks={2}", GetTaskBranchName(casename), CSET_BASE, servername), wkpath);
 			
 			FSHelper.DeleteDirectoryChilds(wkpath, true);
 			
